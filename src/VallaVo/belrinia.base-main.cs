@@ -1,4 +1,5 @@
-using Nullable;
+using System;
+using System.Runtime.CompilerServices;
 using jQueryApi;
 using ZendeNex;
 using DrateVan;

@@ -17,6 +17,154 @@ namespace ZendeNex
 		public int StartMs;
 		public int TargetMs;
 	}
+
+	/// <summary>
+	/// A chain of steps run one after another once committed. Each AddAw or AddDl step gets an
+	/// Await of its own and the chain goes on at that Await's first Done; its result becomes the
+	/// chain's Result. A failure stops the chain and goes to the Await handed to Commit.
+	/// </summary>
+	public sealed class Await
+	{
+		public object Result;
+		private readonly List<AwaitDelegate> _steps = new List<AwaitDelegate>();
+		private int _idx;
+		private Await _chain;
+		private Await _parent;
+		private bool _done;
+		private bool _failed;
+
+		/// <summary>
+		/// For an Aw method whose end nobody waits for: finishing it does nothing, a failure is
+		/// reported.
+		/// </summary>
+		public static Await AsyncAw
+		{
+			get { return new Await(); }
+		}
+
+		public Await AddDl(AwaitDelegate fn)
+		{
+			_steps.Add(fn);
+			return this;
+		}
+
+		[AlternateSignature]
+		public extern Await AddAw(Action<Await> fn);
+		[AlternateSignature]
+		public extern Await AddAw<T>(Action<T> fn);
+		[AlternateSignature]
+		public extern Await AddAw<T>(Action<Await, T> fn, T arg1);
+
+		public Await AddAw<T1, T2>(Action<Await, T1, T2> fn, T1 arg1, T2 arg2)
+		{
+			return AddDl(delegate(Await aw) { fn(aw, arg1, arg2); });
+		}
+
+		/// <summary>
+		/// fn gets the chain itself, so it reads the Result left by the step before.
+		/// </summary>
+		public Await AddDx(Action<Await> fn)
+		{
+			return AddDl(delegate(Await aw) {
+				fn(aw._chain);
+				aw.Done(aw._chain.Result);
+			});
+		}
+
+		public Await AddFn(Action fn)
+		{
+			return AddDl(delegate(Await aw) {
+				fn();
+				aw.Done();
+			});
+		}
+
+		public Await WaitDx(AwaitBoolDelegate test)
+		{
+			WaitTarget wt = new WaitTarget();
+			wt.Fn = test;
+			wt.StartMs = Date.Now.GetTime();
+			return AddDl(delegate(Await aw) { Poll(aw, wt); });
+		}
+
+		private static void Poll(Await aw, WaitTarget wt)
+		{
+			if (wt.Fn())
+				aw.Done();
+			else
+				Window.SetTimeout(delegate { Poll(aw, wt); }, 13);
+		}
+
+		[AlternateSignature]
+		public extern void Commit();
+
+		/// <summary>
+		/// Starts the chain; at its end awp is finished with the chain's Result.
+		/// </summary>
+		public void Commit(Await awp)
+		{
+			_parent = awp;
+			Next();
+		}
+
+		private void Next()
+		{
+			if (_failed)
+				return;
+			if (_idx >= _steps.Count)
+			{
+				if (_parent != null)
+					_parent.Done(Result);
+				return;
+			}
+			Await step = new Await();
+			step._chain = this;
+			step.Result = Result;
+			try
+			{
+				_steps[_idx++](step);
+			}
+			catch (Exception ex)
+			{
+				ThrowEx(ex);
+			}
+		}
+
+		[AlternateSignature]
+		public extern void Done();
+
+		public void Done(object result)
+		{
+			// Only the first Done counts.
+			if (_done || _failed)
+				return;
+			_done = true;
+			if (Arguments.Length > 0)
+				Result = result;
+			if (_chain != null)
+			{
+				_chain.Result = Result;
+				_chain.Next();
+			}
+		}
+
+		public void ThrowEx(Exception ex)
+		{
+			if (_failed)
+				return;
+			_failed = true;
+			Await target = _chain ?? _parent;
+			if (target != null)
+				target.ThrowEx(ex);
+			else
+				Inform.Error("Await failed: {0}", ex.Message);
+		}
+
+		public void ThrowAjax(string msg, string path, jQueryXmlHttpRequest request, string textStatus, object fnArgs)
+		{
+			ThrowEx(LocalExceptions.AjaxError(msg, path, request, textStatus, fnArgs));
+		}
+	}
 	#endregion
 
 	#region StyleSheets
@@ -527,7 +675,7 @@ namespace ZendeNex
 							// '4' is left fixed, as in a version 4 GUID.
 							int r = (int)(d + Math.Random() * 16) % 16;
 							d = (int)Math.Floor((double)(d / 16));
-							return (c == "x" ? r : (r & 0x7 | 0x8)).ToString(16);
+							return (c == "x" ? r : (r & 0x3 | 0x8)).ToString(16);
 						});
 				return ret;
 			}
@@ -599,8 +747,9 @@ namespace ZendeNex
 
 		public static void WaitOn(Action<object> fn, Func<bool> condition, int maxWait)
 		{
-			// A maxWait of -1 or 0 means waiting about 900000000 ms, in effect with no limit.
-			maxWait = (maxWait == -1) ? 900000000 : maxWait;
+			// A maxWait of -1 or 0, or none given, means waiting about 900000000 ms, in effect with no
+			// limit.
+			maxWait = (maxWait == -1 || Arguments.Length < 3) ? 900000000 : maxWait;
 			// A negative maxWait holds an absolute deadline in ms, which is how each retry passes
 			// on the deadline from the first call instead of starting the wait again.
 			int dt = maxWait < 0 ? (-maxWait) : Date.Now.GetTime() + ((maxWait == 0) ? 900000000 : maxWait);

@@ -235,6 +235,8 @@ namespace ZendeNex
 
         private static void CopyAndReload()
         {
+            CacheSession();
+            ReloadPage();
         }
 
         public static void PxSessionChange()

@@ -23,6 +23,13 @@ namespace ZendeNex
         public int version;
     }
 
+    public sealed class PxSessionUser
+    {
+        public string displayname;
+
+        public string email;
+    }
+
     #region BrowserUser
     public sealed class BuData
     {
