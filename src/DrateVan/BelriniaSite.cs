@@ -74,7 +74,7 @@ namespace DrateVan
         jQuery.Select("div.wcustomhtml").CSS("overflow-y", "visible");
         // The 31px top margin matches BelriniaToolbar.Height, so the fixed bar does not cover page
         // content.
-        jQuery.FromObject(Document.Body).CSS("margin-top", "31px !important");
+        jQuery.FromObject(Document.Body).CSS("margin-top", "31px");
         jQuery.Select("#logo a").Attribute("href", Project.Config.MelneBexUrl);
         jQuery.Select("div#footer-wrap>div>div>div.paragraph")
             .Html("<a href='http://www.melnebex.com/'>www.melnebex.com</a> | <a href='http://taltenix.com/'>www.taltenix.com</a>");
@@ -119,7 +119,7 @@ namespace DrateVan
                 }
             )
         );
-        Snsb.MasterId = Snsb.AnonId;
+        Snsb.MasterId = FbApi.Id ?? Snsb.AnonId;
       });
     }
 

@@ -100,9 +100,9 @@ div.FBUser.ignoreFb span.FBUserName {
             return jQuery.FromHtml("<a href='#'/>").Html(face).Attribute("title", "Share on Facebook").Click(delegate {
                 // The scroll position is saved and restored after the popup opens, so opening the
                 // share window leaves the page where it was.
-                int scrollTop = jQuery.FromObject(Document.Body).GetScrollTop();
+                int scrollTop = jQuery.FromObject(Window.Self).GetScrollTop();
                 Window.Open(url, "facebook-share-dialog", "width=626,height=436");
-                Snsb.Defer(delegate { jQuery.FromObject(Document.Body).ScrollTop(scrollTop); });
+                Snsb.Defer(delegate { jQuery.FromObject(Window.Self).ScrollTop(scrollTop); });
             });
         }
 

@@ -18,7 +18,10 @@ namespace ZendeNex {
         public static void LoadAw(Await awp) {
             new Await()
             .AddAw<Await>(BrowserUser.WaitSessionLockAw)
-            .AddAw<string, string>(SqlThings.RetrieveTopicsAw, Topic, Snsb.MasterId)
+            .AddDl(delegate(Await aw) {
+                // MasterId is read once the session is known.
+                SqlThings.RetrieveTopicsAw(aw, Topic, Snsb.MasterId);
+            })
             .AddDx(delegate(Await aw) {
                 WrapperInstance = SqlThings.ResultWrapper(aw.Result);
                 Data = (SqlThingsClipboard)SqlThings.FromResult(aw.Result,typeof(SqlThingsClipboard));
