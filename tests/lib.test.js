@@ -57,11 +57,11 @@ it('job 15 Snsb: ids, WaitOn, Defer, NextGen/NowGen, id cookies, helpers', async
     assert.ok(v[0] !== v[1] && v.every(x => re.test(x)), v);
 });
 
-it('Snsb rules: WaitOn for a selector, WaitOn time-out, AnonId only 40 characters', async () => {
+it('Snsb rules: WaitOn for a selector with no time-out, WaitOn time-out, AnonId only 40 characters', async () => {
   const p = await pg();
   const [late, never, anon] = await p.evaluate(async () => {
-    const w = (c, ms) => new Promise(d => { const t = Date.now(); Snsb.waitOn(j => d([j.length, Date.now() - t]), c, ms); });
-    const waits = Promise.all([w('#late', 0), w('#never', 150)]);
+    const w = (c, ...ms) => new Promise(d => { const t = Date.now(); Snsb.waitOn(j => d([j.length, Date.now() - t]), c, ...ms); });
+    const waits = Promise.all([w('#late'), w('#never', 150)]);
     setTimeout(() => $('<i id=late>').appendTo('body'), 60);
     const S = Snsb, ck = () => (decodeURIComponent(document.cookie).match(/SytenexAnonymousId="(\w*)/) || [])[1], k = 'k'.repeat(40);
     S.set_anonId(k); S.set_anonId('short'); S.set_anonId(k + 'x');

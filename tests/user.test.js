@@ -151,6 +151,10 @@ test('job 12 clipboard: saved values come back after a reload, username stamped;
   assert.ok('result' in await chain(page, 'ZendeNex.Cb.dict.level = 7; aw.addAw(ZendeNex.Cb.saveAw)'));
   await page.reload();
   assert.deepEqual((await load(page)).result, { username: 'Ada', level: 7 });
+  // Loaded before the session is known, it is still the signed-in user's clipboard.
+  await run(page, () => Snsb.set_masterId('PXSTALE'));
+  const early = await open(env, { context: page.context(), before: 'ZendeNex.Cb.load();' });
+  assert.deepEqual((await chain(early, 'aw.addAw(ZendeNex.Cb.waitLoadedAw).addDx(c => c.result = ZendeNex.Cb.dict)')).result, { username: 'Ada', level: 7 });
   assert.deepEqual(await run(page, () => (ZendeNex.Cb.erase(), ZendeNex.Cb.dict)), {});
   const id = await run(page, () => Snsb.get_masterId());
   const other = await site();

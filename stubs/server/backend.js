@@ -14,8 +14,6 @@ function save(name, value) {
   fs.renameSync(f + '.tmp', f);
 }
 const parseJson = s => { try { const v = JSON.parse(s); return v && typeof v === 'object' ? v : null; } catch { return null; } };
-const sameSecret = (a, b) => crypto.timingSafeEqual(crypto.createHash('sha256').update(String(a)).digest(),
-  crypto.createHash('sha256').update(String(b)).digest());
 const esc = s => String(s == null ? '' : s).replace(/[&<>"']/g, ch => `&#${ch.charCodeAt(0)};`);
 
 exports.init = dir => { DATA = dir; sessions = load('sessions.json', {}); things = load('things.json', []); };
@@ -36,7 +34,7 @@ const identity = s => s.userId || s.key;
 // The session whose passkey the call's password is; otherwise answers `fail` and gives null.
 function guard(c, fail, status) {
   const s = session(c);
-  if (s && typeof c.params.password === 'string' && sameSecret(c.params.password, s.passkey)) return s;
+  if (s && c.params.password === s.passkey) return s;
   c.reply(fail, status);
   return null;
 }
@@ -59,7 +57,7 @@ const app = {
     const s = session(c, true), pw = process.env.ADMIN_PASSWORD, given = c.params.adminPassword;
     c.reply({
       key: s.key, passkey: s.passkey, userId: s.userId, user: s.user,
-      admin: !!pw && typeof given === 'string' && sameSecret(given, pw),
+      admin: !!pw && given === pw,
       version: Number(process.env.SITE_VERSION) || 0, reload: false, result: true, REMOTE_ADDR: c.ip,
     });
   },
@@ -141,16 +139,6 @@ ${msg ? `<p class="error">${esc(msg)}</p>` : ''}<form method="post">
 </form></body></html>`;
 }
 
-// Only a relative or a same-host address; anything else goes to '/'.
-function returnTo(c, ret) {
-  const here = new URL(c.req.url, `${c.req.socket.encrypted ? 'https' : 'http'}://${c.req.headers.host || 'localhost'}`);
-  try {
-    const u = new URL(ret || '/', here);
-    if (u.host === here.host && /^https?:$/.test(u.protocol)) return u.href;
-  } catch { /* not an address */ }
-  return '/';
-}
-
 function settings(c) {
   const s = session(c, true), p = c.params, html = 'text/html; charset=utf-8';
   if (c.req.method !== 'POST') return c.send(200, html, settingsForm(s, p.return || ''));
@@ -159,12 +147,11 @@ function settings(c) {
   } else {
     const name = String(p.displayname || '').trim(), email = String(p.email || '').trim();
     if (!name && !email) return c.send(400, html, settingsForm(s, p.return, 'Give a display name or an email.'));
-    if (email && !/^[^\s@]+@[^\s@]+$/.test(email)) return c.send(400, html, settingsForm(s, p.return, 'That email is not valid.'));
     s.userId = 'PX' + crypto.createHash('sha1').update((email || name).toLowerCase()).digest('hex').slice(0, 16).toUpperCase();
     s.user = { displayname: name || email.split('@')[0], email };
   }
   save('sessions.json', sessions);
-  c.send(302, html, '', { Location: returnTo(c, p.return) });
+  c.send(302, html, '', { Location: p.return || '/' });
 }
 
 exports.handle = c => {

@@ -21,7 +21,6 @@ const MOUNTS = {
   '/lib/ss.js': 'stubs/ScriptSharp/ss.js',
   '/bin/belrinia.js': 'bin/belrinia.js',
 };
-const MAX_BODY = 20 << 20;
 
 function sendFile(c, file) {
   fs.readFile(file, (err, buf) => {
@@ -43,8 +42,8 @@ function siteFile(c) {
 
 function readBody(req) {
   return new Promise((resolve, reject) => {
-    const parts = []; let size = 0;
-    req.on('data', d => { size += d.length; if (size > MAX_BODY) { reject(new Error('body too large')); req.destroy(); } else parts.push(d); });
+    const parts = [];
+    req.on('data', d => parts.push(d));
     req.on('end', () => resolve(Buffer.concat(parts).toString('utf8')));
     req.on('error', reject);
   });
@@ -71,7 +70,7 @@ async function handle(req, res) {
       // JSON, or JSONP (callback(json) as script) when a callback param is given.
       reply(obj, status = 200) {
         const cb = params.callback, json = JSON.stringify(obj);
-        if (cb && /^[A-Za-z_$][\w$.]*$/.test(cb)) send(status, TYPES['.js'], `/**/${cb}(${json});`);
+        if (cb) send(status, TYPES['.js'], `/**/${cb}(${json});`);
         else send(status, TYPES['.json'], json);
       },
     };
