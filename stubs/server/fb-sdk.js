@@ -26,7 +26,6 @@
     init: function (opts) { FB._options = opts || {}; if (opts && opts.xfbml) FB.XFBML.parse(); },
     getLoginStatus: function (fn) { var r = status(); later(function () { if (fn) fn(r); }); },
     getAuthResponse: function () { return status().authResponse; },
-    getUserID: function () { var a = status().authResponse; return a ? a.userID : ''; },
     // Signs in as the first user (or keeps the one signed in), adding the asked scope to the granted one.
     login: function (fn, opts) {
       var a = stored(), was = user(), scope = words(opts && opts.scope);
@@ -34,7 +33,7 @@
       localStorage.setItem(KEY, JSON.stringify({ userID: was ? was.id : USERS[0].id, scope: scope.join(',') }));
       var r = status();
       later(function () {
-        if (!was) { fire('auth.authResponseChange', r); fire('auth.statusChange', r); fire('auth.login', r); }
+        if (!was) { fire('auth.authResponseChange', r); fire('auth.login', r); }
         if (fn) fn(r);
       });
     },
@@ -58,8 +57,7 @@
       document.getElementsByTagName('head')[0].appendChild(s);
     },
     Event: {
-      subscribe: function (name, fn) { (subs[name] = subs[name] || []).push(fn); },
-      unsubscribe: function (name, fn) { var l = subs[name] || [], i = l.indexOf(fn); if (i >= 0) l.splice(i, 1); }
+      subscribe: function (name, fn) { (subs[name] = subs[name] || []).push(fn); }
     },
     // Renders each not yet rendered .fb-like in el (or the document) as a plain "Like" button.
     XFBML: {

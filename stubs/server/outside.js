@@ -2,7 +2,7 @@
 // JS SDK (connect.facebook.net; its browser side is fb-sdk.js), the Graph API (graph.facebook.com), freegeoip.net
 // and Google's CDN (ajax.googleapis.com, serving jQuery UI from node_modules). Users table shared by SDK and Graph.
 'use strict';
-const fs = require('fs'), path = require('path'), crypto = require('crypto'), net = require('net');
+const fs = require('fs'), path = require('path'), crypto = require('crypto');
 
 const USERS = [
   { id: '100001', name: 'Ada Lindqvist', first_name: 'Ada', last_name: 'Lindqvist', email: 'ada.lindqvist@fbmail.example', color: [59, 89, 152] },
@@ -50,12 +50,11 @@ function graph(c) {
   c.reply(profile);
 }
 
-// /json/ for the caller, /json/<ip> for an address. No location data is kept, so the location fields stay empty/0.
+// /json/ for the caller. No location data is kept, so the location fields stay empty/0.
 function geo(c) {
   c.res.setHeader('Access-Control-Allow-Origin', '*');
-  const m = /^\/json\/?([^/]*)$/.exec(c.path), ip = m && (m[1] || c.ip);
-  if (!m || !net.isIP(ip)) return c.send(404, 'text/plain', '404 page not found\n');
-  c.reply({ ip, country_code: '', country_name: '', region_code: '', region_name: '', city: '', zipcode: '',
+  if (!/^\/json\/?$/.test(c.path)) return c.send(404, 'text/plain', '404 page not found\n');
+  c.reply({ ip: c.ip, country_code: '', country_name: '', region_code: '', region_name: '', city: '', zipcode: '',
     latitude: 0, longitude: 0, metro_code: '', areacode: '' });
 }
 
