@@ -41,9 +41,9 @@ it('job 15 Snsb: ids, WaitOn, Defer, NextGen/NowGen, id cookies, helpers', async
     S.set_masterId('');
     ids.push(ck('SytenexMasterId'), S.get_masterId());
     const a = $('<a href="#sw">s</a>').appendTo('body'), hits = [];
-    $(document).on('click', () => hits.push('bubbled'));
+    $(document).on('click dblclick', e => hits.push(e.type));
     S.swallowAllMouseEvents(a).on('click', () => hits.push('other'));
-    a[0].click();
+    a[0].click(); a[0].dispatchEvent(new MouseEvent('dblclick', { bubbles: true }));
     const x = $(f.contentDocument.body).children(), set = fn => [...new Set(Array.from({ length: 300 }, fn))].sort();
     return [got, ck('NextGen'), ids, hits, location.hash, S.lastEvent.type, [S.get_newId(), S.get_newId()], [S.get_newGuid(), S.get_newGuid()],
       [null, 0, '', [], {}, [0], { a: 0 }, 'x', 1].map(v => S.isEmpty(v)), set(() => S.randomOf(3)), set(() => S.randIdx(3)),
@@ -51,7 +51,7 @@ it('job 15 Snsb: ids, WaitOn, Defer, NextGen/NowGen, id cookies, helpers', async
       S.jQTop(x) instanceof f.contentWindow.jQuery && S.jQTop(x)[0] === x[0]];
   });
   const [ids, guids] = r.splice(6, 2);
-  eq(r, [['now', 'sync', 'defer', 'wait 1', 'now', 'nexttrue', 'nextfalse', 'nowGen'], 'true', ['PX7', true, undefined, ''], [], '', 'click',
+  eq(r, [['now', 'sync', 'defer', 'wait 1', 'now', 'nexttrue', 'nextfalse', 'nowGen'], 'true', ['PX7', true, undefined, ''], [], '', 'dblclick',
     [true, true, true, true, true, false, false, false, false], [1, 2, 3], [0, 1, 2], 'c', [1, 'x'], true, true]);
   for (const [v, re] of [[ids, /^\d+q\d+n\d+$/], [guids, /^[\da-f]{8}-[\da-f]{4}-4[\da-f]{3}-[89ab][\da-f]{3}-[\da-f]{12}$/]])
     assert.ok(v[0] !== v[1] && v.every(x => re.test(x)), v);
@@ -122,15 +122,15 @@ it('job 18 Metrics and Dom: sizes, text, owners, UnFocus, scrolling, Rotate', as
     const M = ZendeNex.Metrics, D = ZendeNex.Dom, de = document.documentElement, b = document.body, h = $('h1');
     $('<div style="height:3000px">').appendTo(b); $('<p id=low>low</p>').appendTo(b);
     const f = $('<iframe>').appendTo(b)[0], fe = $(f.contentDocument.body), i = $('<input>').appendTo(b).focus(), t = M.textMetrics(h, 'Hello');
-    D.unFocus(); D.rotate($(f), 30);
+    scrollTo(0, 1500); D.unFocus(); const y = scrollY; scrollTo(0, 0); D.rotate($(f), 30);
     window.evs = []; $(document).on('AfterScrollTopEv AfterScrollBottomEv', e => evs.push(e.type));
     return [M.documentWidth() === $(document).width(), M.documentHeight() > 3000, M.windowWidth() === Math.min(innerWidth, de.clientWidth, b.clientWidth),
       M.windowHeight() === de.clientHeight, t[0] > 30, M.textMetrics(h, 'HelloHello')[0] > t[0], t[1] > M.textMetrics($('p'), 'Hello')[1],
       M.ownerWindow(fe)[0] === f.contentWindow, M.ownerDocument(fe)[0] === f.contentDocument, M.ownerBody(fe)[0] === fe[0],
-      document.activeElement === b, $('input').length, f.style.transform,
+      document.activeElement === b, $('input').length, y, f.style.transform,
       [$('#low').offset().top + $('#low').outerHeight() - de.clientHeight + 5, h.offset().top - 5].map(Math.round)];
   }), want = r.pop();
-  eq(r, [true, true, true, true, true, true, true, true, true, true, true, 1, 'rotate(30deg)']);
+  eq(r, [true, true, true, true, true, true, true, true, true, true, true, 1, 1500, 'rotate(30deg)']);
   const go = async (fn, arg) => { await chain(p, `aw.addAw(ZendeNex.Dom.${fn}, ${arg})`); return p.evaluate(() => [scrollY, evs.splice(0)]); };
   eq(await go('scrollInViewAw', '$("#low")'), [want[0], ['AfterScrollBottomEv']]);
   eq(await go('scrollInViewAw', '$("h1")'), [want[1], ['AfterScrollTopEv']]);

@@ -26,13 +26,15 @@ test('job 1 page start: styles once, ConfigPage, toolbar, session, stored data, 
     BrowserUser.Session.passkey, BrowserUser.data.id, getComputedStyle(document.body).marginTop,
     jQuery('style:contains(BelriniaHomeTool)').length, jQuery('#logo a').attr('href'),
     jQuery('#footer-wrap .paragraph a').map((i, a) => a.href).get(), getComputedStyle(BelriniaToolbar.wrapper[0]).position,
-    jQuery('#BelriniaToolbar>div').map((i, d) => d.className + ' ' + jQuery(d).find('a,.FBUser').attr('title')).get(),
+    // Sorted: the login box goes first when the session reply comes within a poll of the bar's start.
+    jQuery('#BelriniaToolbar>div').map((i, d) => d.className + ' ' + jQuery(d).find('a,.FBUser').attr('title')).get().sort(),
     jQuery('.BelriniaHomeTool a').attr('href') + ' ' + jQuery('.BelriniaHomeTool img').attr('src'),
-    BrowserUser.geoInfo.ip, BrowserUser.data.geoInfo.ip]);
+    BrowserUser.geoInfo.ip, BrowserUser.data.geoInfo.ip, jQuery('#BelriniaToolBack')[0].getBoundingClientRect().bottom,
+    (r => document.elementFromPoint(r.left + 2, r.top + 2).matches('#logo a'))(jQuery('#logo a')[0].getBoundingClientRect())]);
   assert.deepEqual(rest, [1, 'http://www.gamehub.example', ['http://www.melnebex.com/', 'http://taltenix.com/'],
     'fixed', ['BelriniaToolBtnBox BelriniaHomeTool melnebex home', 'BelriniaToolBtnBox logged into Facebook',
     'BelriniaToolBtnBox login to melnebex'], 'http://www.gamehub.example /files/belrinia/img2/PNLogoWithText.png',
-    '127.0.0.1', '127.0.0.1']);
+    '127.0.0.1', '127.0.0.1', 31, true]);
   assert.ok(id && sessions().some(x => x.key === key && x.passkey === passkey));
   // Saved data is read back at the next start.
   await page.evaluate(() => BrowserUser.save());

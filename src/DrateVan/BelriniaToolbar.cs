@@ -27,6 +27,7 @@ namespace DrateVan
     z-index: 200;
 }
 #BelriniaToolBack {
+    box-sizing: border-box;
     width: 100%;
     height: 31px;
     margin: 0;

@@ -685,7 +685,7 @@ namespace ZendeNex
 		{
 			return el.Off(".swallowed")
 				.On("click.swallowed", e => CancelEvent(e))
-				.On("doubleclick.swallowed", e => CancelEvent(e))
+				.On("dblclick.swallowed", e => CancelEvent(e))
 				.On("mousedown.swallowed", e => CancelEvent(e))
 				.On("mouseup.swallowed", e => CancelEvent(e))
 				.On("mouseover.swallowed", e => CancelEvent(e))

@@ -18,7 +18,7 @@ namespace ZendeNex
     public static void UnFocus()
     {
       jQuery.FromHtml(
-        String.Format("<input type='text' style='position:absolute;top:{0}px;left:-1000px;'/>", Document.Body.ScrollTop)
+        String.Format("<input type='text' style='position:absolute;top:{0}px;left:-1000px;'/>", DocumentScrollTop())
       ).AppendTo("body").Click().Focus().Remove();
     }
 
