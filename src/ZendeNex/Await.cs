@@ -83,7 +83,6 @@ namespace ZendeNex
 		{
 			WaitTarget wt = new WaitTarget();
 			wt.Fn = test;
-			wt.StartMs = Date.Now.GetTime();
 			return AddDl(delegate(Await aw) { Poll(aw, wt); });
 		}
 
