@@ -164,6 +164,8 @@ it('job 20 ToolTips: hover shows the tip, follows the mouse; RemoveTip, ClearTip
   await at(10, 10, 'T.removeTip($("#tt"), true)');
   eq(await at(320, 305), out);
   eq((await at(320, 305, 'T.removeTip($("#tt"))'))[3], '');
+  await at(10, 10, `T.addTo($('<b title="Press <Enter> to send" style="position:absolute;left:500px;top:300px">x</b>').appendTo('body'))`);
+  eq((await at(505, 305))[0], 'Press <Enter> to send'); // the title is text, not markup
 });
 
 it('job 21 Tables.AsTable: header from the first row, skipped columns', async () => {

@@ -108,7 +108,7 @@ test('job 5 toolbar buttons: link, click and element forms, replace in place, re
   assert.deepEqual(r, ['BelriniaToolBtnBox c1', 'http://l.example/', '/files/belrinia/img2/x.png', 'javascript:;',
     'a/b.png', 'BelriniaToolBtnBox c3', 'k BelriniaToolFace', 'E', 'clk,el',
     true, 'BelriniaToolBtnBox c1', 'R', // replaced in place, no new class
-    1, 0, true, '<div class="ToolBarSpinner"></div>']); // spinner on, 'clk' gone, spinner off in place
+    1, 0, true, '<div class="ToolBarSpinner BelriniaToolFace"></div>']); // spinner on, 'clk' gone, spinner off in place
 });
 
 test('job 5 rule: no bar on admin.melnebex.com, calls before Load ignored', async () => {

@@ -50,11 +50,14 @@ test('job 9 browser user: values kept per MasterId, Save, geo info', async () =>
 test('job 9 admin password: Session.admin only with the right one; Logout drops it', async () => {
   const context = await env.browser.newContext();
   await context.addInitScript(() => { sessionStorage.cookie = document.cookie; }); // what a load starts from
-  const page = await site(context);
+  const page = await site(context), sent = [];
+  page.on('request', r => r.url().includes('file.session.php') && sent.push(r.url()));
   const admin = pw => chain(page, `BrowserUser.set_adminPassword(${JSON.stringify(pw)});
     aw.addAw(BrowserUser.reloadSessionAw).addDx(c => c.result = [BrowserUser.Session.admin, BrowserUser.get_adminPassword()])`);
   assert.deepEqual((await admin('wrong')).result, [false, null]);
   assert.deepEqual((await admin('admin-secret')).result, [true, 'admin-secret']);
+  assert.ok(sent.length && !sent.some(u => u.includes('secret'))); // not in the address
+  assert.equal(await run(page, () => localStorage.AdminPassword), undefined); // nor kept past the tab
   const [reply] = await Promise.all([page.waitForResponse(r => r.url().includes('file.session.php')),
     run(page, () => BrowserUser.logout())]);
   assert.equal((await reply.json()).admin, false);

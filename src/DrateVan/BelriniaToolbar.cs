@@ -213,9 +213,9 @@ namespace DrateVan
         })
         .AddDx(delegate(Await awp) {
           // An existing id keeps its box and position; only the contents are swapped, and the new
-          // classes are not applied.
+          // box classes are not applied.
           if (Buttons[title] != null) {
-            Buttons[title].Empty().Append(btn);
+            Buttons[title].Empty().Append(btn.AddClass("BelriniaToolFace"));
           }
           else {
             jQueryObject box = jQuery.FromHtml(

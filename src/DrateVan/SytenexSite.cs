@@ -16,7 +16,8 @@ namespace DrateVan {
         }
 
         /// <summary>
-        /// Retries by deferral until jQuery is a function, then runs fn once $ points at jQuery;
+        /// Retries by deferral until jQuery is a function and testReady, when given, returns true, then
+        /// runs fn once $ points at jQuery;
         /// later calls run straight away.
         /// </summary>
         public static void Ready(Action fn, Func<bool> testReady) {
@@ -25,7 +26,7 @@ namespace DrateVan {
                 Snsb.Defer(fn);
             } else if (!(bool)Script.Literal("window.jQuery") || (string)Script.Literal("typeof(window.jQuery)") != "function") {
                 Snsb.Defer(() => Ready(fn, testReady));
-            } else if (testReady != null && testReady()) {
+            } else if (testReady != null && !testReady()) {
                 Snsb.Defer(() => Ready(fn, testReady));
             }
             else {

@@ -35,13 +35,13 @@ namespace ZendeNex
 
         public static string AdminPassword
         {
-            get { return (string)Storage.GetLocal(AdminPasswordKey); }
+            get { return (string)Storage.GetSession(AdminPasswordKey); }
             set
             {
                 if (value == null)
-                    Storage.RemoveLocal(AdminPasswordKey);
+                    Storage.RemoveSession(AdminPasswordKey);
                 else
-                    Storage.SetLocal(AdminPasswordKey, value);
+                    Storage.SetSession(AdminPasswordKey, value);
             }
         }
 
@@ -258,13 +258,13 @@ namespace ZendeNex
         public static void RetrieveSession(Action<object> fn)
         {
             _startTime = Date.Now.GetTime();
-            jQuery.GetJson(Uri.AddPair(GetSessionUrl, "adminPassword", AdminPassword), new AjaxCallback<object>(delegate(object data)
+            jQuery.Post(GetSessionUrl, new { adminPassword = AdminPassword }, new AjaxCallback<object>(delegate(object data)
             {
                 LoadTime = Date.Now.GetTime() - _startTime;
                 Project.Config.LoadFactor = LoadTime / 333;
                 Inform.Trace("Session load time {0}, factor {1}", LoadTime, Project.Config.LoadFactor);
                 fn(data);
-            }));
+            }), "json");
         }
 
         public static void ReloadSessionAw(Await awp)

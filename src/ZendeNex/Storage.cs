@@ -45,6 +45,11 @@ namespace ZendeNex
             Script.Literal("sessionStorage.setItem({0}, {1})", key, Json.Stringify(value));
         }
 
+        public static void RemoveSession(string key)
+        {
+            Script.Literal("sessionStorage.removeItem({0})", key);
+        }
+
         public static object GetCookie(string name)
         {
             foreach (string cookie in ((string)Script.Literal("document.cookie")).Split("; "))

@@ -58,7 +58,7 @@ namespace ZendeNex {
                 // this one.
                 t.Data("tipText", tipTxt).RemoveAttr("title");
                 // Tips go into the top window so they can show outside a frame.
-                jQuery.FromHtml("<p class='tooltip AboveHider'></p>").Html(tipTxt)
+                jQuery.FromHtml("<p class='tooltip AboveHider'></p>").Text(tipTxt)
                 .AppendTo(Window.Top.Document.Body).FadeIn(400);
             }).On("mouseleave.tooltip", delegate {
                 _activeTip = null;

@@ -24,6 +24,7 @@ namespace jQueryApi {
         public static extern jQueryXmlHttpRequest Ajax(jQueryAjaxOptions options);
         [ScriptName("getJSON")] public static extern jQueryXmlHttpRequest GetJson(string url, AjaxCallback<object> callback);
         public static extern jQueryXmlHttpRequest Get(string url, AjaxCallback<object> callback);
+        public static extern jQueryXmlHttpRequest Post(string url, object data, AjaxCallback<object> callback, string dataType);
         public static extern jQueryXmlHttpRequest GetScript(string url);
     }
     public sealed class jQueryBrowser { [ScriptName("msie")] public bool MSIE; }
