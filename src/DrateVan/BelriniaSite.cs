@@ -97,7 +97,7 @@ namespace DrateVan
     {
       // When the user is known, the "login" button shows their display name; deferred so the
       // session is set before it is read.
-      jQuery.Document.On("PxUserKnownEv", delegate(jQueryEvent param0) {
+      jQuery.Document.On("PxUserKnownEv", delegate(jQueryEvent ev) {
         Snsb.Defer(delegate() {
           const string id = "login";
           string title = String.Format("logged into melnebex as {0}", BrowserUser.Session.user.displayname);
@@ -110,7 +110,7 @@ namespace DrateVan
 
       // Both handlers use the id "login", so the known and unknown states replace one another
       // instead of piling up.
-      jQuery.Document.On("PxUserUnknownEv", delegate(jQueryEvent param0) {
+      jQuery.Document.On("PxUserUnknownEv", delegate(jQueryEvent ev) {
         BelriniaToolbar.AddOrSetButton("login",
             BelriniaToolbar.Btn("login to melnebex",
                 jQuery.FromHtml("<span class='ToolBarBtn'>login</span>"),

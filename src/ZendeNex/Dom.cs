@@ -40,7 +40,7 @@ namespace ZendeNex
       int objBottom = objTop + el.GetOuterHeight();
       if (objTop < winTop) {
         new Await().AddAw(ScrollToPosAw, (int)Math.Max(objTop - 5, 0))
-          .AddDx(delegate(Await param0) {
+          .AddDx(delegate(Await aw) {
             jQuery.Document.Trigger(AfterScrollTopEv);
           })
           .Commit(awp);
@@ -48,7 +48,7 @@ namespace ZendeNex
       else if (objBottom > winBottom) {
         // Capped at objTop, so an element taller than the window stays aligned to its top.
         new Await().AddAw(ScrollToPosAw, (int)Math.Min(objBottom - winHeight + 5, objTop))
-          .AddDx(delegate(Await param0) {
+          .AddDx(delegate(Await aw) {
             jQuery.Document.Trigger(AfterScrollBottomEv);
           })
           .Commit(awp);
