@@ -56,7 +56,7 @@ namespace ZendeNex {
         /// </summary>
         public static string Id {
             get {
-                return GetSudoId(FbSessionId);
+                return GetPseudoId(FbSessionId);
             }
             set {
                 FbSessionId = GetTrueId(value);
@@ -101,11 +101,11 @@ namespace ZendeNex {
             return (id ?? "").IndexOf("FB") == 0;
         }
 
-        private static string GetTrueId(string sudoId) {
-            string id = sudoId ?? "";
-            return id.IndexOf("FB") == 0 ? id.Substr(2) : sudoId;
+        private static string GetTrueId(string pseudoId) {
+            string id = pseudoId ?? "";
+            return id.IndexOf("FB") == 0 ? id.Substr(2) : pseudoId;
         }
-        private static string GetSudoId(string trueId) {
+        private static string GetPseudoId(string trueId) {
             string id = trueId ?? "";
             // A null id stays null rather than becoming "FB".
             return id.IndexOf("FB") == 0 ? trueId : (trueId == null) ? null : "FB" + trueId;
