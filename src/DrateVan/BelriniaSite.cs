@@ -55,7 +55,7 @@ namespace DrateVan
             BelriniaToolbar.AddOrSetButton("melnebex home", "PNLogoWithText.png", 
                 Project.Config.MelneBexUrl, "BelriniaHomeTool");
             // Empty placeholder that reserves a toolbar slot under the id "FbUserBtn".
-            BelriniaToolbar.AddOrSetButton("FbUserBtn", jQuery.FromHtml("<div></div>"));
+            BelriniaToolbar.AddOrSetButton(FacebookCommon.FbButtonId, jQuery.FromHtml("<div></div>"));
           }
           FacebookCommon.Load();
           BrowserUser.Load();
@@ -72,9 +72,8 @@ namespace DrateVan
         // first.
         MyCss.AddStyleOnce(typeof(BelriniaSite).FullName, Css.Replace("%ImgPath2%", Project.Config.ImgPath2));
         jQuery.Select("div.wcustomhtml").CSS("overflow-y", "visible");
-        // The 31px top margin matches BelriniaToolbar.Height, so the fixed bar does not cover page
-        // content.
-        jQuery.FromObject(Document.Body).CSS("margin-top", "31px");
+        // The top margin is BelriniaToolbar.Height, so the fixed bar does not cover page content.
+        jQuery.FromObject(Document.Body).CSS("margin-top", BelriniaToolbar.Height + "px");
         jQuery.Select("#logo a").Attribute("href", Project.Config.MelneBexUrl);
         jQuery.Select("div#footer-wrap>div>div>div.paragraph")
             .Html("<a href='http://www.melnebex.com/'>www.melnebex.com</a> | <a href='http://taltenix.com/'>www.taltenix.com</a>");
@@ -97,7 +96,7 @@ namespace DrateVan
     {
       // When the user is known, the "login" button shows their display name; deferred so the
       // session is set before it is read.
-      jQuery.Document.On("PxUserKnownEv", delegate(jQueryEvent ev) {
+      jQuery.Document.On(BrowserUser.PxUserKnownEv, delegate(jQueryEvent ev) {
         Snsb.Defer(delegate() {
           const string id = "login";
           string title = String.Format("logged into melnebex as {0}", BrowserUser.Session.user.displayname);
@@ -110,7 +109,7 @@ namespace DrateVan
 
       // Both handlers use the id "login", so the known and unknown states replace one another
       // instead of piling up.
-      jQuery.Document.On("PxUserUnknownEv", delegate(jQueryEvent ev) {
+      jQuery.Document.On(BrowserUser.PxUserUnknownEv, delegate(jQueryEvent ev) {
         BelriniaToolbar.AddOrSetButton("login",
             BelriniaToolbar.Btn("login to melnebex",
                 jQuery.FromHtml("<span class='ToolBarBtn'>login</span>"),

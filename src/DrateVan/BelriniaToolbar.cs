@@ -91,8 +91,8 @@ namespace DrateVan
 ";
 
     /// <summary>
-    /// Must stay in step with the 31px heights in Css and the body margin set in
-    /// BelriniaSite.ConfigPage.
+    /// Must stay in step with the 31px heights in Css; BelriniaSite.ConfigPage sets the body margin
+    /// from it.
     /// </summary>
     public static int Height { get { return 31; } }
     public static jQueryObject Bar;

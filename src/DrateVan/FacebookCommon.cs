@@ -46,7 +46,7 @@ div.FBUser.ignoreFb span.FBUserName {
 
             // A login change drops the cached user and reloads the page, except when Facebook is
             // being ignored.
-            jQuery.Document.On("AuthChangeEv.FbApi", delegate(jQueryEvent e) {
+            jQuery.Document.On(FbApi.AuthChangeEv, delegate(jQueryEvent e) {
                 if (!FbApi.IgnoreFacebook) {
                     BrowserUser.ClearUserCache();
                     BrowserUser.ReloadPage();

@@ -107,7 +107,7 @@ namespace ZendeNex
 			{
 				Script.Literal("if (window.console) console.error({0})", msg);
 				Storage.SetSession(LastErrorKey, string.Format("{0} {1}", Strings.StdDate(), msg));
-				LocalExceptions.SaveLog("Error", msg);
+				LocalExceptions.SaveLog(PingItems.Error, msg);
 			}
 		}
 
