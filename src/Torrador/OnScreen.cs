@@ -38,8 +38,6 @@ namespace Torrador
     public OnScreen ApplyTo(jQueryObject el)
     {
       Defaults(el);
-      // This offset value is not used here.
-      jQueryPosition offset = el.OffsetParent().GetOffset();
       el.CSS(new Dictionary(
           "top", top,
           "left", left,

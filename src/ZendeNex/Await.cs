@@ -304,8 +304,7 @@ namespace ZendeNex
 								// instead of an error; only a transport failure raises an error.
 								if (data != null)
 								{
-									Dictionary da = (Dictionary) data;
-									aw.Done(da["content"]);
+									aw.Done(((Dictionary) data)["content"]);
                                     return;
                                 }
 							} catch{}
@@ -506,8 +505,7 @@ namespace ZendeNex
 
 		public static string AddCommas(string num)
 		{
-			num = num.ReplaceRegex((RegularExpression) Script.Literal("/(\\d)(?=(\\d\\d\\d)+(?!\\d))/g"), "$1,");
-			return num;
+			return num.ReplaceRegex((RegularExpression) Script.Literal("/(\\d)(?=(\\d\\d\\d)+(?!\\d))/g"), "$1,");
 		}
 
 		public static object FnStringify(object item)
@@ -518,9 +516,7 @@ namespace ZendeNex
         #region Stringify.Parse.Object
 		public static object ReCast(object _class, Type tp)
 		{
-			object re = Script.Eval("new "+ tp.FullName +"()");
-			re = jQuery.Extend(re, _class);
-			return re;
+			return jQuery.Extend(Script.Eval("new "+ tp.FullName +"()"), _class);
 		}
 
 		public static object ReClass(object _class)
@@ -600,7 +596,7 @@ namespace ZendeNex
             // the caller's objects come back unchanged.
             TypeClass(_class);
 			string ret = Json.Stringify(_class, (n, v) =>
-			  ((n.CharAt(0) == '_' && n != "__classname__") || n.CharAt(0) == '$' || Type.GetScriptType(v) == "function") ? (object) Script.Literal("undefined") : v);
+			  ((n.CharAt(0) == '_' && n != "__classname__") || n.CharAt(0) == '$' || Type.GetScriptType(v) == "function") ? Script.Literal("undefined") : v);
 			TypeClean(_class);
 			return ret;
 		}
@@ -666,17 +662,16 @@ namespace ZendeNex
 			get
 			{
 				int d = Date.Now.GetTime();
-				string ret = "xxxxxxxx-xxxx-4xxx-yxxx-xxxxxxxxxxxx"
+				return "xxxxxxxx-xxxx-4xxx-yxxx-xxxxxxxxxxxx"
 					.ReplaceRegex((RegularExpression)Script.Literal("/[xy]/g"), c =>
 						{
 							// Mixes the timestamp with a random value, then shifts d right by one
 							// hex digit for the next character. Each 'y' is kept in 8..b and the
 							// '4' is left fixed, as in a version 4 GUID.
 							int r = (int)(d + Math.Random() * 16) % 16;
-							d = (int)Math.Floor((double)(d / 16));
+							d = (int)Math.Floor(d / 16);
 							return (c == "x" ? r : (r & 0x3 | 0x8)).ToString(16);
 						});
-				return ret;
 			}
 		}
 
@@ -728,7 +723,7 @@ namespace ZendeNex
 		public static int RandomOf(int max)
 		{
 			// Gives a value from 1 to max inclusive; RandIdx takes one off to give 0 to length-1.
-			return (int)Math.Floor((double)(Math.Random() * max)) + 1;
+			return (int)Math.Floor(Math.Random() * max) + 1;
         }
 		public static int RandIdx(int length)
 		{
@@ -790,8 +785,7 @@ namespace ZendeNex
 		{
 			// The cookie wins over the local value. Once it is enabled, the choice moves to the
 			// cookie and the local key is removed.
-			bool b = (bool) (Storage.GetCookie("NextGen") ?? Storage.GetLocal(NextGenKey));
-			if (b)
+			if ((bool) (Storage.GetCookie("NextGen") ?? Storage.GetLocal(NextGenKey)))
 			{
 				Storage.SetCookie("NextGen", "true");
 				Storage.RemoveLocal(NextGenKey);

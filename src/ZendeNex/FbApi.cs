@@ -133,7 +133,7 @@ namespace ZendeNex {
 
             GetLoginStatus(delegate(FbResponse fbr) {
                 if (fbr.status == "connected") {
-                    _authResponse = (FbAuthResponse)fbr.authResponse;
+                    _authResponse = fbr.authResponse;
                     _authResponse.connected = true;
                     // expiresIn is seconds; 3600 gives an expiry one hour past now in
                     // milliseconds.
@@ -284,7 +284,7 @@ namespace ZendeNex {
         }
 
         private static void FbAsyncInit() {
-            FbSdk.Event.subscribe("auth.authResponseChange", (Action<FbResponse>)FbAuthResponseChange);
+            FbSdk.Event.subscribe("auth.authResponseChange", FbAuthResponseChange);
 
             // If no auth change arrives within 30000 milliseconds the page carries on, so it does
             // not wait forever.
