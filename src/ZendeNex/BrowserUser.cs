@@ -8,7 +8,6 @@ namespace ZendeNex
 {
     // Source for GeoInfo is http://freegeoip.net/static/index.html
     [IgnoreNamespace]
-    #region Signatures
     public static class BrowserUser
     {
         public const string PxUserKnownEv = "PxUserKnownEv";
@@ -286,5 +285,4 @@ namespace ZendeNex
             Storage.SetCookie(SessionCacheKey, Session);
         }
     }
-    #endregion
 }

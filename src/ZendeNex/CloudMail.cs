@@ -6,7 +6,6 @@ using System.Serialization;
 
 namespace ZendeNex
 {
-    #region Signatures
     public static class CloudMail
     {
         [AlternateSignature]
@@ -71,5 +70,4 @@ namespace ZendeNex
         public string url;
         public string type;
     }
-    #endregion
 }

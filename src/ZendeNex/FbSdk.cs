@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 
 namespace ZendeNex
 {
-    #region Signatures
     public abstract class FbSdk
     {
         [PreserveName]
@@ -96,7 +95,6 @@ namespace ZendeNex
 
         public bool video_upload;
     }
-    #endregion
 
     public abstract class FbEvent
     {

@@ -7,7 +7,6 @@ using jQueryApi;
 namespace ZendeNex
 {
 	[IgnoreNamespace]
-	#region Signatures
 	public static class Inform
 	{
 		public const string IsLoggedTxt = " (LOGGED=true)";
@@ -164,5 +163,4 @@ namespace ZendeNex
 			_mark = now;
 		}
 	}
-	#endregion
 }

@@ -8,7 +8,6 @@ using jQueryApi;
 
 namespace ZendeNex
 {
-    #region Signatures
     public static class Tables
     {
         [AlternateSignature]
@@ -47,6 +46,5 @@ namespace ZendeNex
     {
         public List<string> skip;
     }
-    #endregion
 
 }
