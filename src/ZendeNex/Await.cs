@@ -251,7 +251,7 @@ namespace ZendeNex
         public static void StoreDataAw(Await awp, string path, string file, string content, bool is64Already)
         {
 			// Label passed with ajax errors so the failing call can be identified.
-			object fnArgs = "Files.StorDataAw";
+			object fnArgs = "Files.StoreDataAw";
 			// Each request waits for the session lock before it is sent, and the outer await awp
 			// is only continued through Commit.
 			new Await().AddAw(BrowserUser.WaitSessionLockAw).AddDl(

@@ -127,7 +127,7 @@ namespace ZendeNex
             }
             catch (Exception ex)
             {
-                Inform.Error("Error doing BrowswerUser.GetTopSession {0}", ex.Message);
+                Inform.Error("Error doing BrowserUser.GetTopSession {0}", ex.Message);
             }
         }
 

@@ -117,7 +117,7 @@ namespace ZendeNex {
         public static void GetAuthAw(Await awp) {
             // Check the cache
             var auth = (FbAuthResponse)Storage.GetLocal(FbSvAuthKey) ?? new FbAuthResponse();
-            Inform.Trace("FbApi.GetAuthAw() auth.expresAt - Now {0}, auth.masterId {1}, Snsb.MasterId {2}", auth.expiresAt - 5 * 60 * 1000 - Date.Now.GetTime(), auth.masterId, Snsb.MasterId);
+            Inform.Trace("FbApi.GetAuthAw() auth.expiresAt - Now {0}, auth.masterId {1}, Snsb.MasterId {2}", auth.expiresAt - 5 * 60 * 1000 - Date.Now.GetTime(), auth.masterId, Snsb.MasterId);
             // The cached reply is used only when it has over five minutes left and belongs to the
             // same user.
             if (auth.expiresAt - 5*60*1000 >= Date.Now.GetTime() && auth.masterId == Snsb.MasterId) {
